@@ -127,7 +127,7 @@ namespace Cynonix
                 if (key == lastSel) return;
                 lastSel = key;
                 // Only a notice is sent, and it is sent once per change of key.
-                web.CoreWebView2.PostWebMessageAsString("selection");   // value is read back through WordHost.GetSelectionRange
+                web.CoreWebView2.PostWebMessageAsString("selection");   // value is read back through WordHost.Sel
             } catch { /* Word busy; the next tick will try again */ }
         }
 

@@ -10,10 +10,10 @@ namespace Cynonix {
     [ComVisible(true)]
     [ClassInterface(ClassInterfaceType.AutoDispatch)]
     public partial class WordHost {
-        readonly object app, doc;
+        readonly dynamic app, doc;
 
         readonly List<object> ranges = new List<object>();
-        readonly List<object> ccs    = new List<object>();
+        readonly List<dynamic> ccs    = new List<dynamic>();
         readonly Dictionary<string, double[]> stats = new Dictionary<string, double[]>();
         readonly Stopwatch clock = Stopwatch.StartNew();
 
@@ -51,7 +51,7 @@ namespace Cynonix {
             // Word range once and then kept.
             if (g.S < 0) { dynamic r = g.Com; g.S = (int)r.Start; g.E = (int)r.End; g.Story = (int)r.StoryType; }
             return g; }
-        object R(int id) { var g = (Rg)ranges[id];
+        dynamic R(int id) { var g = (Rg)ranges[id];
             if (g.Com == null) {
                 // Story 1 is the main text, which the document can address directly; other stories
                 // need a duplicated story range so the shared one is not moved.
