@@ -17,7 +17,7 @@ namespace Word
         internal Document active;
         internal Window window;
         public Application() { Documents = new Documents(this); Selection = new Selection(this); }
-        public string Version { get { return "16.0"; } }
+        public string Version { get; set; } = "16.0";
         public Documents Documents { get; private set; }
         public Selection Selection { get; private set; }
         public bool ScreenUpdating { get; set; } = true;
