@@ -90,7 +90,7 @@ namespace Word
         {
             Text = d.Name + " - Word";
             App.ActiveWindow.handle = () => Handle.ToInt32();
-            d.Changed += () => Refresh(d);
+            d.Changed += () => { if (IsHandleCreated) BeginInvoke((Action)(() => Refresh(d))); };
             Refresh(d);
         }
 
@@ -161,7 +161,7 @@ namespace Word
         internal void DockPane(CustomTaskPane p)
         {
             var c = p.ContentControl;
-            if (c.Parent != this) { c.Dock = p.DockPosition == 0 ? DockStyle.Left : DockStyle.Right; Controls.Add(c); text.BringToFront(); }
+            if (c.Parent != this) { c.Dock = p.DockPosition == 0 ? DockStyle.Left : DockStyle.Right; Controls.Add(c); text.BringToFront(); ribbon.SendToBack(); }
             c.Visible = p.Visible;
         }
 
