@@ -47,8 +47,8 @@ namespace Cynonix {
         int Put(object com)          { ranges.Add(new Rg { Com = com }); return ranges.Count - 1; }
         int Span(int story, int s, int e, bool para = false) { ranges.Add(new Rg { Story = story, S = s, E = e, Para = para }); return ranges.Count - 1; }
         Rg G(int id) { var g = (Rg)ranges[id];
-            // A negative S marks a handle made by Put; its offsets and story are read from the
-            // Word range once and then kept.
+            // A negative S marks a handle made by Put, or one whose Range an edit has moved; its
+            // offsets and story are read from the Word range and then kept until the next edit.
             if (g.S < 0) { dynamic r = g.Com; g.S = (int)r.Start; g.E = (int)r.End; g.Story = (int)r.StoryType; }
             return g; }
         dynamic R(int id) { var g = (Rg)ranges[id];
@@ -74,6 +74,8 @@ namespace Cynonix {
             // revisited; paragraph spans stay as plain offsets and are never converted here.
             for (int i = pinned; i < ranges.Count; i++) { var g = (Rg)ranges[i];
                 if (g.Com == null && !g.Para) { try { R(i); } catch { } } }
+            // Offsets kept from a real Range go stale with the edit: read them again afterwards.
+            foreach (Rg g in ranges) if (g.Com != null) g.S = -1;
             // Everything created so far is now either a real Range or a paragraph span, so the
             // next call only scans ranges added after this point.
             pinned = ranges.Count;

@@ -96,6 +96,7 @@ namespace Word
             ContentControls = new ContentControls(this); Hyperlinks = new Hyperlinks(this); Variables = new Variables();
             StoryRanges = new StoryRanges(this);
         }
+        public Application Application { get { return App; } }
         public string Name { get; internal set; }
         public string Path { get; internal set; } = "";
         public string FullName { get; internal set; }
