@@ -130,9 +130,9 @@ namespace Cynonix
                         {
                             var b = k.GetValue(n) as byte[];
                             // Only binary values are checked. They are read as UTF-16 and matched
-                            // case-insensitively against the fixed text, and other value kinds are
-                            // skipped.
-                            if (b != null && Encoding.Unicode.GetString(b).ToLowerInvariant().Contains("bravozo"))
+                            // case-insensitively against the add-in's file name, as the installer's
+                            // WordAddinOff finds them; other value kinds are skipped.
+                            if (b != null && Encoding.Unicode.GetString(b).ToLowerInvariant().Contains("cynonixword"))
                                 k.DeleteValue(n, false);
                         }
                     }

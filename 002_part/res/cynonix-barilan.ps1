@@ -13,7 +13,7 @@ function Find-Responsa {
         foreach ($sub in $root.GetSubKeyNames()) {
           $k = $root.OpenSubKey($sub)
           if ($k -eq $null) { continue }
-          $ic = ("" + $k.GetValue("DisplayIcon")).Trim('"') -replace ',\d+$', ''
+          $ic = (("" + $k.GetValue("DisplayIcon")) -replace ',\d+$', '').Trim('"')
           if ($ic -like "*RESPONSA.exe" -and (Test-Path -LiteralPath $ic)) { return $ic }
           $loc = "" + $k.GetValue("InstallLocation")
           $dn = "" + $k.GetValue("DisplayName")

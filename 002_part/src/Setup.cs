@@ -67,8 +67,8 @@ internal static class Setup {
               if (k == null) continue;
               // DisplayIcon may be quoted and carry an icon index, e.g. "C:\R\RESPONSA.exe",0
               // becomes C:\R\RESPONSA.exe.
-              string ic = (k.GetValue("DisplayIcon") ?? "").ToString().Trim('"');
-              ic = Regex.Replace(ic, ",\\d+$", "");
+              string ic = Regex.Replace((k.GetValue("DisplayIcon") ?? "").ToString(), ",\\d+$", "");
+              ic = ic.Trim('"');
               if (ic.EndsWith("RESPONSA.exe", StringComparison.OrdinalIgnoreCase) && File.Exists(ic)) return ic;
               string loc = (k.GetValue("InstallLocation") ?? "").ToString();
               string dn = (k.GetValue("DisplayName") ?? "").ToString();

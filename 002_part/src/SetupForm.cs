@@ -92,7 +92,7 @@ internal class SetupForm : Form {
           body.Text = "סגרו את Word ופתחו אותו מחדש. בלשונית \"בית\" יופיע הכפתור \"בדיקת מקורות\": חלונית המשיב נפתחת בצד המסמך.\n"
             + "בפעם הראשונה מדביקים את קוד הגישה שקיבלתם.";
         }
-        help.Visible = true;
+        help.Visible = true; help.BringToFront();   // over the body text, which reaches into its bounds
       }
     } catch (Exception ex) {
       head.Text = repair ? "התיקון לא הושלם" : "ההתקנה לא הושלמה";
