@@ -48,9 +48,21 @@ public class AddinTests
         var h = Ui.Word(Text);
         var o = (ICynonix)h.ComAddIn.Object;
         var run = System.Threading.Tasks.Task.Run(() => o.CheckQuiet(null));
-        var prompts = new List<string>();
         var mail = Guid.NewGuid().ToString("N") + "@example.org";
-        foreach (var answer in new Func<string>[] { () => "לא כתובת", () => mail, () => Svc.S.Codes[mail] })
+        var prompts = Answer(() => "לא כתובת", () => mail, () => Svc.S.Codes[mail]);
+        Assert.Equal("", run.GetAwaiter().GetResult());
+        Assert.Contains("הכתובת לא תקינה", prompts[1]);
+        Assert.Contains(mail, prompts[2]);
+        Ui.Until(() => o.Result() != "running");
+        Assert.StartsWith("ed-", File.ReadAllText(KeyFile));
+        Assert.Equal("ok 2 of 2", o.Result());
+    }
+
+    // answers Key.Get's input boxes in turn, as a user types; gives back their prompts
+    static List<string> Answer(params Func<string>[] answers)
+    {
+        var prompts = new List<string>();
+        foreach (var answer in answers)
         {
             var d = Ui.Dialog(f => !(f is Host) && f.Visible && f.Controls.OfType<TextBox>().Any());
             Ui.Run(() =>
@@ -61,12 +73,23 @@ public class AddinTests
             });
             Ui.Until(() => Ui.Run(() => !d.Visible));
         }
+        return prompts;
+    }
+
+    [Fact]
+    public void SignInTakesAnEdKeyAsItStandsAndAnEmptyAnswerCancels()
+    {
+        File.Delete(KeyFile);
+        var o = (ICynonix)Ui.Word(Text).ComAddIn.Object;
+        var run = System.Threading.Tasks.Task.Run(() => o.CheckQuiet(null));
+        Answer(() => "");
+        Assert.Equal("no key", run.GetAwaiter().GetResult());
+        run = System.Threading.Tasks.Task.Run(() => o.CheckQuiet(null));
+        Answer(() => "ed-typed");
         Assert.Equal("", run.GetAwaiter().GetResult());
-        Assert.Contains("הכתובת לא תקינה", prompts[1]);
-        Assert.Contains(mail, prompts[2]);
+        Assert.Equal("ed-typed", File.ReadAllText(KeyFile));
         Ui.Until(() => o.Result() != "running");
-        Assert.StartsWith("ed-", File.ReadAllText(KeyFile));
-        Assert.Equal("ok 2 of 2", o.Result());
+        Assert.StartsWith("error 401 ", o.Result());
     }
 
     static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
