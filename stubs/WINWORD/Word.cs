@@ -48,7 +48,7 @@ namespace Word
         public Document Document { get { return app.ActiveDocument; } }
     }
 
-    public class Documents : IEnumerable
+    public class Documents
     {
         readonly Application app;
         internal Documents(Application a) { app = a; }
@@ -61,8 +61,6 @@ namespace Word
             if (Visible) app.active = d;
             return d;
         }
-        public int Count { get { return app.docs.Count; } }
-        public IEnumerator GetEnumerator() { return app.docs.GetEnumerator(); }
     }
 
     public class Selection
@@ -115,7 +113,6 @@ namespace Word
         {
             File.WriteAllBytes(FileName, Docx.Write(Text(1).TrimEnd('\r').Split('\r')));
         }
-        public void SaveAs2(string FileName, int FileFormat = 12) { SaveAs(FileName, FileFormat); }
         public void Close(int SaveChanges = 0)
         {
             App.docs.Remove(this);
@@ -182,7 +179,6 @@ namespace Word
         public int Start { get { return s; } set { s = value; if (e < s) e = s; } }
         public int End { get { return e; } set { e = value; if (s > e) s = e; } }
         public int StoryType { get { return story; } }
-        public Document Document { get { return d; } }
         public string Text
         {
             get { return d.Text(story).Substring(s, e - s); }
