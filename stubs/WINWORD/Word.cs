@@ -139,6 +139,13 @@ namespace Word
             }
             if (Changed != null) Changed();
         }
+        // A note's text at the end of its story (footnotes, comments), each ended by "\r".
+        internal Range Append(int story, string text)
+        {
+            int at = Text(story).Length;
+            Insert(story, at, text + "\r");
+            return new Range(this, story, at, at + text.Length);
+        }
         internal void Delete(int story, int a, int b)
         {
             if (b <= a) return;
@@ -279,10 +286,7 @@ namespace Word
         public IEnumerator GetEnumerator() { return items.ToList().GetEnumerator(); }
         public Comment Add(Range Range, object Text = null)
         {
-            int at = d.Text(4).Length;
-            var t = (Text as string) ?? "";
-            d.Insert(4, at, t + "\r");
-            var c = new Comment(this, Range.Duplicate, new Range(d, 4, at, at + t.Length), d.App.UserName, d.App.UserInitials);
+            var c = new Comment(this, Range.Duplicate, d.Append(4, (Text as string) ?? ""), d.App.UserName, d.App.UserInitials);
             int i = items.FindIndex(x => x.Scope.Start > Range.Start);
             items.Insert(i < 0 ? items.Count : i, c);
             return c;
@@ -310,10 +314,7 @@ namespace Word
         public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
         public Footnote Add(Range Range, object Reference = null, object Text = null)
         {
-            int at = d.Text(2).Length;
-            var t = (Text as string) ?? "";
-            d.Insert(2, at, t + "\r");
-            var f = new Footnote(new Range(d, Range.story, Range.End, Range.End), new Range(d, 2, at, at + t.Length));
+            var f = new Footnote(new Range(d, Range.story, Range.End, Range.End), d.Append(2, (Text as string) ?? ""));
             items.Add(f);
             return f;
         }
