@@ -80,7 +80,7 @@ namespace Word
             Text = "Word";
             ClientSize = new Size(1000, 640);
             Controls.AddRange(new Control[] { text, comments, ribbon });
-            text.ContextMenuStrip = menu;
+            text.ContextMenu = null; text.ContextMenuStrip = menu;
             App.Selection.get = () => new[] { text.SelectionStart, text.SelectionStart + text.SelectionLength };
             App.Selection.set = (a, b) => { text.SelectionStart = a; text.SelectionLength = b - a; };
             if (document != null) Show(App.Open(document));
