@@ -91,7 +91,7 @@ namespace Word
         internal Document(Application a)
         {
             App = a; Comments = new Comments(this); Footnotes = new Footnotes(this);
-            ContentControls = new ContentControls(this); Hyperlinks = new Hyperlinks(this); Variables = new Variables();
+            ContentControls = new ContentControls(this); Hyperlinks = new Hyperlinks(); Variables = new Variables();
             StoryRanges = new StoryRanges(this);
         }
         public Application Application { get { return App; } }
@@ -199,7 +199,7 @@ namespace Word
             get
             {
                 return new Paragraphs(d.Paras(story).Where(p => p[0] < e && p[1] > s || s == e && p[0] <= s && s < p[1])
-                    .Select(p => new Paragraph(new Range(d, story, p[0], p[1]))).ToList());
+                    .Select(p => new Paragraph(new Range(d, story, p[0], p[1]))));
             }
         }
         public void InsertBefore(string Text) { int a = s, b = e; d.Insert(story, a, Text); s = a; e = b + Text.Length; }
@@ -223,13 +223,19 @@ namespace Word
         public Range Range { get; private set; }
     }
 
-    public class Paragraphs : IEnumerable
+    // What Word's collections share: Count, and enumeration over a copy, so items may be deleted meanwhile.
+    public abstract class Items<T> : IEnumerable<T>
     {
-        readonly List<Paragraph> items;
-        internal Paragraphs(List<Paragraph> p) { items = p; }
+        internal readonly List<T> items = new List<T>();
         public int Count { get { return items.Count; } }
+        public IEnumerator<T> GetEnumerator() { return items.ToList().GetEnumerator(); }
+        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    }
+
+    public class Paragraphs : Items<Paragraph>
+    {
+        internal Paragraphs(IEnumerable<Paragraph> p) { items.AddRange(p); }
         public Paragraph this[int i] { get { return items[i - 1]; } }
-        public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
 
     public class Find
@@ -276,14 +282,11 @@ namespace Word
         public void Delete() { owner.Remove(this); }
     }
 
-    public class Comments : IEnumerable
+    public class Comments : Items<Comment>
     {
         readonly Document d;
-        readonly List<Comment> items = new List<Comment>();
         internal Comments(Document d) { this.d = d; }
-        public int Count { get { return items.Count; } }
         public Comment this[int i] { get { return items[i - 1]; } }
-        public IEnumerator GetEnumerator() { return items.ToList().GetEnumerator(); }
         public Comment Add(Range Range, object Text = null)
         {
             var c = new Comment(this, Range.Duplicate, d.Append(4, (Text as string) ?? ""), d.App.UserName, d.App.UserInitials);
@@ -305,13 +308,10 @@ namespace Word
         public Range Range { get; private set; }
     }
 
-    public class Footnotes : IEnumerable
+    public class Footnotes : Items<Footnote>
     {
         readonly Document d;
-        readonly List<Footnote> items = new List<Footnote>();
         internal Footnotes(Document d) { this.d = d; }
-        public int Count { get { return items.Count; } }
-        public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
         public Footnote Add(Range Range, object Reference = null, object Text = null)
         {
             var f = new Footnote(new Range(d, Range.story, Range.End, Range.End), d.Append(2, (Text as string) ?? ""));
@@ -343,20 +343,16 @@ namespace Word
         }
     }
 
-    public class ContentControls : IEnumerable<ContentControl>
+    public class ContentControls : Items<ContentControl>
     {
         readonly Document d;
-        internal readonly List<ContentControl> items = new List<ContentControl>();
         internal ContentControls(Document d) { this.d = d; }
-        public int Count { get { return items.Count; } }
         public ContentControl Add(int Type = 0, object Range = null)
         {
             var c = new ContentControl(this, ((Range)Range ?? d.Range(0, 0)).Duplicate);
             items.Add(c);
             return c;
         }
-        public IEnumerator<ContentControl> GetEnumerator() { return items.ToList().GetEnumerator(); }
-        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     public class Hyperlink
@@ -366,12 +362,8 @@ namespace Word
         public string Address { get; private set; }
     }
 
-    public class Hyperlinks : IEnumerable
+    public class Hyperlinks : Items<Hyperlink>
     {
-        readonly Document d;
-        readonly List<Hyperlink> items = new List<Hyperlink>();
-        internal Hyperlinks(Document d) { this.d = d; }
-        public int Count { get { return items.Count; } }
         public Hyperlink this[int i] { get { return items[i - 1]; } }
         public Hyperlink Add(Range Anchor, object Address = null)
         {
@@ -379,7 +371,6 @@ namespace Word
             items.Add(h);
             return h;
         }
-        public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
 
     public class Variable
@@ -388,10 +379,8 @@ namespace Word
         public string Value { get; set; }
     }
 
-    public class Variables : IEnumerable
+    public class Variables : Items<Variable>
     {
-        readonly List<Variable> items = new List<Variable>();
-        public int Count { get { return items.Count; } }
         public Variable Add(string Name, object Value = null)
         {
             if (items.Any(v => v.Name == Name)) throw new COMException("This variable name already exists.", unchecked((int)0x800A1785));
@@ -399,6 +388,5 @@ namespace Word
             items.Add(v);
             return v;
         }
-        public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
     }
 }
