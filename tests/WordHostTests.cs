@@ -107,5 +107,9 @@ public class WordHostTests
         Assert.Equal("בית", h.Text(q));
         Assert.Equal("[[אלף \"בית!\" גימל\r", d.Content.Text);
         Assert.Equal("\" גימל\r", h.Text(h.Expand(end, h.Edge(body, "End"))));
+        h = Host("אב\nגד");
+        var p = Ids(h.Paragraphs(h.Body()));
+        h.InsertText(p[0], "[", "Start");
+        Assert.Equal("גד", h.Text(p[1]));
     }
 }

@@ -284,25 +284,32 @@ namespace Cynonix
             var d = Path.Combine(Path.GetTempPath(), "cynonix-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(d);
             var path = Path.Combine(d, "doc.docx");
-            dynamic wrk = ((dynamic)app).Documents.Add(Visible: false);
+            byte[] b;
             try
             {
-                wrk.Content.FormattedText = doc.Content.FormattedText;
-                // Copying FormattedText into a hidden scratch document and saving that copy leaves
-                // the user's document with its own path, format and saved state untouched; SaveAs
-                // on the original would rebind its file.
-                wrk.SaveAs(path, 12);                          // wdFormatXMLDocument
+                dynamic wrk = ((dynamic)app).Documents.Add(Visible: false);
+                try
+                {
+                    wrk.Content.FormattedText = doc.Content.FormattedText;
+                    // Copying FormattedText into a hidden scratch document and saving that copy leaves
+                    // the user's document with its own path, format and saved state untouched; SaveAs
+                    // on the original would rebind its file.
+                    wrk.SaveAs(path, 12);                          // wdFormatXMLDocument
+                }
+                finally
+                {
+                    // The scratch document is closed with 0 (do not save) in finally, so a failed copy
+                    // or save never leaves an invisible document open in Word.
+                    wrk.Close(0);
+                }
+                b = File.ReadAllBytes(path);
             }
             finally
             {
-                // The scratch document is closed with 0 (do not save) in finally, so a failed copy
-                // or save never leaves an invisible document open in Word.
-                wrk.Close(0);
+                // The temp folder is unique per call and goes in finally, so a failed copy or save
+                // leaves none behind; a failure to delete it is ignored.
+                try { Directory.Delete(d, true); } catch { }
             }
-            var b = File.ReadAllBytes(path);
-            // The temp folder is unique per call, and a failure to delete it is ignored because
-            // the bytes are already read.
-            try { Directory.Delete(d, true); } catch { }
             return b;
         }
         // === הרצת הבדיקה ===

@@ -71,13 +71,13 @@ namespace Cynonix {
         // tracks the edit, switch screen updating off and drop the cached story data.
         void Changing() {
             // Starts at pinned, so spans already converted by an earlier Changing are not
-            // revisited; paragraph spans stay as plain offsets and are never converted here.
+            // revisited; paragraph spans are converted too, as their offsets would go stale.
             for (int i = pinned; i < ranges.Count; i++) { var g = (Rg)ranges[i];
-                if (g.Com == null && !g.Para) { try { R(i); } catch { } } }
+                if (g.Com == null) { try { R(i); } catch { } } }
             // Offsets kept from a real Range go stale with the edit: read them again afterwards.
             foreach (Rg g in ranges) if (g.Com != null) g.S = -1;
-            // Everything created so far is now either a real Range or a paragraph span, so the
-            // next call only scans ranges added after this point.
+            // Everything created so far is now a real Range, so the next call only scans ranges
+            // added after this point.
             pinned = ranges.Count;
             if (!frozen) {
                 try { dynamic a = app; a.ScreenUpdating = false; frozen = true; } catch { } }
