@@ -95,7 +95,7 @@ internal class SetupForm : Form {
         help.Visible = true; help.BringToFront();   // over the body text, which reaches into its bounds
       }
     } catch (Exception ex) {
-      head.Text = repair ? "התיקון לא הושלם" : "ההתקנה לא הושלמה";
+      head.Text = uninstall ? "ההסרה לא הושלמה" : repair ? "התיקון לא הושלם" : "ההתקנה לא הושלמה";
       // Any failure shows only the exception message; the steps already completed are not rolled
       // back.
       body.Text = ex.Message;
