@@ -10,4 +10,4 @@ export HOME="$T/home" MONO_REGISTRY_PATH="$T/registry" CYNONIX_EDITOR_URL="http:
 mono stubs/Service/bin/Debug/net48/cynonix-service.exe "$PORT" &
 trap 'kill $!' EXIT
 sleep 1
-stubs/WINWORD/winword.sh 001_Cynonix/bin/Debug/net48/CynonixWord.dll "$@"
+stubs/WINWORD/winword.sh Cynonix/bin/Debug/net48/CynonixWord.dll "$@"
