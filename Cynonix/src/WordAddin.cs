@@ -27,7 +27,7 @@ namespace Cynonix
         public const string Author = "המשיב";
 
         object app;             // Word.Application
-        object ctpFactory;      // fabrica de paneles de tarea (ICTPFactory)
+        object ctpFactory;      // יצרן החלוניות (ICTPFactory)
         Control ui;             // חוט ה-UI של Word
         public WordAddin() { Log.Write("created"); }
         readonly System.Collections.Generic.Dictionary<string, object> panes = new System.Collections.Generic.Dictionary<string, object>();
@@ -70,7 +70,7 @@ namespace Cynonix
             ui = new Control();
             // Forcing the handle to be created here binds this Control to the thread Word calls
             // OnConnection on; InvokeRequired and Invoke later marshal work back to that thread.
-            ui.CreateControl();                 // manejador y bomba del hilo de UI
+            ui.CreateControl();                 // הידית ולולאת ההודעות של חוט ה-UI
             // TLS 1.2 is OR-ed in, so protocols already enabled stay on. Failure is ignored
             // because older runtimes may reject the flag.
             try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }
@@ -165,7 +165,7 @@ namespace Cynonix
             }
             catch { return null; }
         }
-        // Gözlem testleri için: açık bölmede DOM oku / uçtan uca eval.
+        // לבדיקות: קריאת ה-DOM בחלונית הפתוחה / eval מקצה לקצה.
         public string PaneEval(string js)
         {
             return OnUi(() => { var p = ActivePane(); return p == null ? "no pane" : p.Eval(js); });
@@ -227,7 +227,7 @@ namespace Cynonix
                 panes[key] = p;
                 // Callers treat an empty string as success and show any other text in a message
                 // box.
-                return "";          // boş = başarı (aksi halde MessageBox'a düşerdi)
+                return "";          // ריק = הצלחה (אחרת היה מוצג ב-MessageBox)
             }
             catch (Exception e)
             {
