@@ -20,7 +20,7 @@ namespace Cynonix {
             List<int> starts = new List<int>(), ends = new List<int>();
             // Paragraph bounds are captured once before any comment is added, so every note is
             // located against the same positions.
-            foreach (dynamic p in (IEnumerable)doc.Paragraphs) { starts.Add((int)p.Range.Start); ends.Add((int)p.Range.End); }
+            foreach (dynamic p in doc.Paragraphs) { starts.Add((int)p.Range.Start); ends.Add((int)p.Range.End); }
             string uname = (string)app.UserName, uinit = (string)app.UserInitials;
             bool scr = (bool)app.ScreenUpdating;
             int placed = 0;

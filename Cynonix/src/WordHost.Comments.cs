@@ -8,7 +8,7 @@ namespace Cynonix
         /// <summary>texts of comments whose anchors overlap the range's span in the same story -> JSON array of strings</summary>
         public string Comments(int id)
         {
-            dynamic r = R(id);
+            dynamic r = Range(id);
             int start = r.Start;
             int end = r.End;
             int story = r.StoryType;
@@ -33,9 +33,9 @@ namespace Cynonix
             return "[" + string.Join(",", parts) + "]";
         }
 
-        public void InsertFootnote(int id, string text) { Changing(); doc.Footnotes.Add(R(id), Type.Missing, text); }
+        public void InsertFootnote(int id, string text) { Changing(); doc.Footnotes.Add(Range(id), Type.Missing, text); }
 
-        public int CcAdd(int id) { Changing(); return Cc(doc.ContentControls.Add(0, R(id))); }
+        public int CcAdd(int id) { Changing(); return Cc(doc.ContentControls.Add(0, Range(id))); }
 
         public string CcGet(int id, string prop)
         {

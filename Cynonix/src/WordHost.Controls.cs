@@ -62,13 +62,13 @@ namespace Cynonix
             // Unknown names fall back to yellow (7); only null or "" clears the highlight with 0.
             int idx = nm == "" ? 0 : nm == "Yellow" ? 7 : nm == "Turquoise" ? 3 : nm == "Pink" ? 5
                 : nm == "BrightGreen" ? 4 : nm == "Gray25" ? 16 : 7;
-            R(id).HighlightColorIndex = idx;
+            Range(id).HighlightColorIndex = idx;
         }
 
         public void Hyperlink(int id, string url)
         {
             Changing();
-            doc.Hyperlinks.Add(R(id), url);
+            doc.Hyperlinks.Add(Range(id), url);
         }
 
         // Word's track-revisions flag

@@ -5,7 +5,7 @@ namespace Cynonix
         public int InsertText(int id, string text, string where)
         {
             Changing();
-            dynamic r = R(id).Duplicate;
+            dynamic r = Range(id).Duplicate;
             int a = r.Start;
             int b = r.End;
             if (where == "Replace") { r.Text = text; return Put(r); }
@@ -16,6 +16,6 @@ namespace Cynonix
             r.InsertAfter(text); r.SetRange(b, b + text.Length); return Put(r);
         }
 
-        public void InsertComment(int id, string text) { Changing(); doc.Comments.Add(R(id), text); }
+        public void InsertComment(int id, string text) { Changing(); doc.Comments.Add(Range(id), text); }
     }
 }

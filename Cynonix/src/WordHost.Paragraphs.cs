@@ -6,21 +6,21 @@ namespace Cynonix {
     public partial class WordHost {
 
         public int Sel() {
-            return Put(((dynamic)app).Selection.Range);
+            return Put(app.Selection.Range);
         }
 
-        public string Text(int id) { return (string)Timed("Text", delegate(){ return TextOf(id); }); }
+        public string Text(int id) { return Timed("Text", delegate(){ return TextOf(id); }); }
 
         string TextOf(int id) {
-            Rg e = G(id);
-            string story = StoryText((int)e.Story);
+            Rg e = Handle(id);
+            string story = StoryText(e.Story);
             if (story != null && e.E <= story.Length)
                 return story.Substring(e.S, e.E - e.S).Replace("\x07", "");
-            return ((string)((dynamic)R(id)).Text ?? "").Replace("\x07", "");
+            return ((string)Range(id).Text ?? "").Replace("\x07", "");
         }
 
         public string Story(int id) {
-            switch ((int)G(id).Story) {
+            switch (Handle(id).Story) {
                 case 1: return "MainDoc";
                 case 2: return "Footnote";
                 case 3: return "Endnote";
@@ -42,8 +42,8 @@ namespace Cynonix {
                     r.GetType().InvokeMember("SetRange", System.Reflection.BindingFlags.InvokeMethod, null, r,
                         new object[] { start, end - 1 });
             }
-            int idx = Put((dynamic)r);
-            ((Rg)ranges[idx]).Para = true;
+            int idx = Put(r);
+            ranges[idx].Para = true;
             return idx;
         }
 
@@ -55,7 +55,7 @@ namespace Cynonix {
             if (text != null) {
                 int count = -1;
                 try {
-                    count = (int)((dynamic)doc).StoryRanges.Item(story).Paragraphs.Count;
+                    count = (int)doc.StoryRanges.Item(story).Paragraphs.Count;
                 } catch {}
                 // Tries splitting on '\r' alone, then on '\r' or form feed, and keeps the first
                 // split whose count equals the editor's paragraph count. If the count can't be
@@ -83,7 +83,7 @@ namespace Cynonix {
 
         // The paragraphs overlapping a range.
         List<int> ParaList(int id) {
-            Rg e = G(id);
+            Rg e = Handle(id);
             List<int[]> paras = Paras(e.Story);
             List<int> ps = new List<int>();
             if (paras != null && e.E <= StoryText(e.Story).Length) {
@@ -106,13 +106,13 @@ namespace Cynonix {
                 // Falls back to the editor's own paragraphs when the offsets can't be used.
                 if (ps.Count > 0) return ps;
             }
-            foreach (object p in (System.Collections.IEnumerable)((dynamic)R(id)).Paragraphs)
+            foreach (object p in Range(id).Paragraphs)
                 ps.Add(Para(p));
             return ps;
         }
 
         public string Paragraphs(int id) {
-            return (string)Timed("Paragraphs", delegate(){ return Json(ParaList(id)); });
+            return Timed("Paragraphs", delegate(){ return Json(ParaList(id)); });
         }
 
         public int ParaEdge(int id, string which) { List<int> ps = ParaList(id); return (which == "last") ? ps[ps.Count - 1] : ps[0]; }

@@ -25,7 +25,7 @@ namespace Cynonix {
             if (text.Length > 255)          // guard by UTF-16 units, not codepoints,
                                             // to match Word's own 255-unit Find limit
                 throw new ArgumentException("SearchStringInvalidOrTooLong");
-            Rg rg = G(id);
+            Rg rg = Handle(id);
             // Stories whose text is available get an in-process scan (no COM round-trips).
             string story = StoryText(rg.Story);
             // "^^" is Word's escape for one literal caret and is unfolded here.
@@ -57,7 +57,7 @@ namespace Cynonix {
                 }
                 return Json(fast);
             }
-            dynamic dupe = R(id).Duplicate; // work on a copy; never move the caller's range
+            dynamic dupe = Range(id).Duplicate; // work on a copy; never move the caller's range
             dynamic find = dupe.Find;
             find.ClearFormatting();
             while ((bool)find.Execute(text, matchCase, wholeWord, false, false, false, true, 0, false)) {
@@ -75,7 +75,7 @@ namespace Cynonix {
         }
 
         public int Edge(int id, string where) {
-            Rg rg = G(id);
+            Rg rg = Handle(id);
             switch (where) {
                 case "Start": return Span(rg.Story, rg.S, rg.S, false);
                 case "End": return Span(rg.Story, rg.E, rg.E, false);
@@ -86,7 +86,7 @@ namespace Cynonix {
         public int Expand(int a, int b) { return Timed("Expand", () => ExpandTo(a, b)); }
 
         private int ExpandTo(int a, int b) {
-            Rg ra = G(a), rb = G(b);
+            Rg ra = Handle(a), rb = Handle(b);
             // Ranges in different stories have no common offsets, so a span between them is
             // rejected.
             if (ra.Story != rb.Story)
@@ -96,6 +96,6 @@ namespace Cynonix {
             return Span(ra.Story, Math.Min(ra.S, rb.S), Math.Max(ra.E, rb.E), false);
         }
 
-        public void Select(int id) { R(id).Select(); }
+        public void Select(int id) { Range(id).Select(); }
     }
 }

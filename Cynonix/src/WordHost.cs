@@ -12,7 +12,7 @@ namespace Cynonix {
     public partial class WordHost {
         readonly dynamic app, doc;
 
-        readonly List<object> ranges = new List<object>();
+        readonly List<Rg> ranges = new List<Rg>();
         readonly List<dynamic> ccs    = new List<dynamic>();
         readonly Dictionary<string, double[]> stats = new Dictionary<string, double[]>();
         readonly Stopwatch clock = Stopwatch.StartNew();
@@ -40,27 +40,27 @@ namespace Cynonix {
         bool frozen;
         public void EndRun() {
             if (frozen) { frozen = false;
-                try { dynamic a = app; a.ScreenUpdating = true; a.ScreenRefresh(); } catch { } }
+                try { app.ScreenUpdating = true; app.ScreenRefresh(); } catch { } }
         }
 
         // ---- COM boundary: integer IDs --------------------------------------
         int Put(object com)          { ranges.Add(new Rg { Com = com }); return ranges.Count - 1; }
         int Span(int story, int s, int e, bool para = false) { ranges.Add(new Rg { Story = story, S = s, E = e, Para = para }); return ranges.Count - 1; }
-        Rg G(int id) { var g = (Rg)ranges[id];
+        Rg Handle(int id) { var g = ranges[id];
             // A negative S marks a handle made by Put, or one whose Range an edit has moved; its
             // offsets and story are read from the Word range and then kept until the next edit.
             if (g.S < 0) { dynamic r = g.Com; g.S = (int)r.Start; g.E = (int)r.End; g.Story = (int)r.StoryType; }
             return g; }
-        dynamic R(int id) { var g = (Rg)ranges[id];
+        dynamic Range(int id) { var g = ranges[id];
             if (g.Com == null) {
                 // Story 1 is the main text, which the document can address directly; other stories
                 // need a duplicated story range so the shared one is not moved.
-                if (g.Story == 1) g.Com = ((dynamic)doc).Range(g.S, g.E); // body
-                else { object d = ((dynamic)doc).StoryRanges.Item(g.Story).Duplicate;
-                    ((dynamic)d).SetRange(g.S, g.E);
+                if (g.Story == 1) g.Com = doc.Range(g.S, g.E); // body
+                else { dynamic d = doc.StoryRanges.Item(g.Story).Duplicate;
+                    d.SetRange(g.S, g.E);
                     g.Com = d; } } return g.Com; }
         string StoryText(int story) { string t; if (storyText.TryGetValue(story, out t)) return t;
-            t = null; try { dynamic sr = ((dynamic)doc).StoryRanges.Item(story);
+            t = null; try { dynamic sr = doc.StoryRanges.Item(story);
                 // The text is cached only when the story starts at 0 and its length equals End, so
                 // string indexes match range offsets; otherwise null is cached and no new lookup
                 // is made until the cache is cleared.
@@ -72,15 +72,15 @@ namespace Cynonix {
         void Changing() {
             // Starts at pinned, so spans already converted by an earlier Changing are not
             // revisited; paragraph spans are converted too, as their offsets would go stale.
-            for (int i = pinned; i < ranges.Count; i++) { var g = (Rg)ranges[i];
-                if (g.Com == null) { try { R(i); } catch { } } }
+            for (int i = pinned; i < ranges.Count; i++) { var g = ranges[i];
+                if (g.Com == null) { try { Range(i); } catch { } } }
             // Offsets kept from a real Range go stale with the edit: read them again afterwards.
             foreach (Rg g in ranges) if (g.Com != null) g.S = -1;
             // Everything created so far is now a real Range, so the next call only scans ranges
             // added after this point.
             pinned = ranges.Count;
             if (!frozen) {
-                try { dynamic a = app; a.ScreenUpdating = false; frozen = true; } catch { } }
+                try { app.ScreenUpdating = false; frozen = true; } catch { } }
             storyText.Clear(); storyParas.Clear();
         }
 
@@ -104,6 +104,6 @@ namespace Cynonix {
             // there are more than 5000.
             if (ccs.Count > 5000) ccs.Clear();
         }
-        public int Body() { return Put(((dynamic)doc).Content); }
+        public int Body() { return Put(doc.Content); }
     }
 }
