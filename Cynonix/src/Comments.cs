@@ -14,7 +14,7 @@ namespace Cynonix {
             // later comments; a forward loop would skip entries.
             for (int i = n; i >= 1; i--) {
                 dynamic c = doc.Comments[i];
-                try { if ((string)c.Author == "המשיב") c.Delete(); } catch { }
+                try { if ((string)c.Author == WordAddin.Author) c.Delete(); } catch { }
             }
             if (notes == null || notes.Count == 0) return 0;
             List<int> starts = new List<int>(), ends = new List<int>();
@@ -28,7 +28,7 @@ namespace Cynonix {
             // for the run; the finally block puts back the user's values and screen updating even
             // if a note fails.
             try {
-                app.UserName = "המשיב"; app.UserInitials = "ה";
+                app.UserName = WordAddin.Author; app.UserInitials = "ה";
                 app.ScreenUpdating = false;
                 foreach (object o in notes) {
                     Dictionary<string, object> d = o as Dictionary<string, object>;

@@ -15,12 +15,12 @@ namespace Cynonix
     static class Key
     {
         static readonly string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CynonixEditor");
-        static readonly string File_ = Path.Combine(Dir, "key.txt");
+        static readonly string KeyFile = Path.Combine(Dir, "key.txt");
 
         public static string Saved()
         {
             // Any read error counts as no saved key.
-            try { return File.Exists(File_) ? File.ReadAllText(File_).Trim() : ""; } catch { return ""; }
+            try { return File.Exists(KeyFile) ? File.ReadAllText(KeyFile).Trim() : ""; } catch { return ""; }
         }
 
         // Returns the decoded answer; when the service refuses, the error text under "error".
@@ -57,9 +57,9 @@ namespace Cynonix
         // again — the saved key was refused, so sign in anew.
         public static string Get(bool again)
         {
-            if (!again && File.Exists(File_))
+            if (!again && File.Exists(KeyFile))
             {
-                var k = File.ReadAllText(File_).Trim();
+                var k = File.ReadAllText(KeyFile).Trim();
                 if (k != "") return k;
             }
             string q = again ? "הכניסה פגה או הופסקה. כתבו את כתובת המייל שלכם, ונשלח אליה קוד כניסה:"
@@ -99,7 +99,7 @@ namespace Cynonix
             }
             Directory.CreateDirectory(Dir);
             // The key is written as ASCII, so any non-ASCII character in it is lost on disk.
-            File.WriteAllText(File_, key, Encoding.ASCII);
+            File.WriteAllText(KeyFile, key, Encoding.ASCII);
             if (again) WordAddin.Say("נכנסתם. לחצו שוב \"בדיקת מקורות\".", MessageBoxIcon.Asterisk);
             return key;
         }

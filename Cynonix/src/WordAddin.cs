@@ -30,7 +30,7 @@ namespace Cynonix
         object ctpFactory;      // יצרן החלוניות (ICTPFactory)
         Control ui;             // חוט ה-UI של Word
         public WordAddin() { Log.Write("created"); }
-        readonly System.Collections.Generic.Dictionary<string, object> panes = new System.Collections.Generic.Dictionary<string, object>();
+        readonly Dictionary<string, object> panes = new Dictionary<string, object>();
         bool busy;
         static bool quiet;      // בדיקות: בלי דיאלוגים
         static string result;
@@ -44,9 +44,9 @@ namespace Cynonix
             AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
             {
                 var n = new System.Reflection.AssemblyName(e.Name).Name;
-                var p = System.IO.Path.Combine(
-                    System.IO.Path.GetDirectoryName(typeof(WordAddin).Assembly.Location), n + ".dll");
-                return System.IO.File.Exists(p) ? System.Reflection.Assembly.LoadFrom(p) : null;
+                var p = Path.Combine(
+                    Path.GetDirectoryName(typeof(WordAddin).Assembly.Location), n + ".dll");
+                return File.Exists(p) ? System.Reflection.Assembly.LoadFrom(p) : null;
             };
         }
 

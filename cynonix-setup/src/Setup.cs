@@ -53,14 +53,13 @@ internal static class Setup {
 
   // The installed Responsa executable, or null when it is not found
   public static string ResponsaExe() {
-    string[] roots = { @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall" };
     // Machine and per-user uninstall entries, in both views: four roots searched in turn, first
     // hit wins.
     foreach (RegistryHive h in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
     foreach (RegistryView v in new[] { RegistryView.Registry32, RegistryView.Registry64 }) {
       try {
         using (RegistryKey b = RegistryKey.OpenBaseKey(h, v))
-        using (RegistryKey root = b.OpenSubKey(roots[0])) {
+        using (RegistryKey root = b.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall")) {
           if (root == null) continue;
           foreach (string sub in root.GetSubKeyNames()) {
             using (RegistryKey k = root.OpenSubKey(sub)) {
