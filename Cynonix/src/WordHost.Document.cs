@@ -4,7 +4,7 @@ namespace Cynonix
 {
     public partial class WordHost
     {
-        class Rg { public object Com; public bool Para; public int Story = -1; public int S = -1, E = -1; }
+        class Rg { public object Com; public int Story = -1; public int S = -1, E = -1; }
 
         public string VarGet(string k)
         {

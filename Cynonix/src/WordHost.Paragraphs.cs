@@ -42,9 +42,7 @@ namespace Cynonix {
                     r.GetType().InvokeMember("SetRange", System.Reflection.BindingFlags.InvokeMethod, null, r,
                         new object[] { start, end - 1 });
             }
-            int idx = Put(r);
-            ranges[idx].Para = true;
-            return idx;
+            return Put(r);
         }
 
         List<int[]> Paras(int story) {
@@ -101,7 +99,7 @@ namespace Cynonix {
                     // The first paragraph is always kept. Later ones stop once they start past the
                     // range end, or start exactly at the end of a non-empty range.
                     if (i > lo && (p[0] > e.E || (p[0] == e.E && e.E > e.S))) break;
-                    ps.Add(Span(e.Story, p[0], p[1], true));
+                    ps.Add(Span(e.Story, p[0], p[1]));
                 }
                 // Falls back to the editor's own paragraphs when the offsets can't be used.
                 if (ps.Count > 0) return ps;

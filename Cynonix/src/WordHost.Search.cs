@@ -51,7 +51,7 @@ namespace Cynonix {
                     // the word continues past it.
                     if (!wholeWord || ((m == 0 || !WordChar(story[m - 1]))
                                     && (e >= story.Length || !WordChar(story[e]))))
-                        fast.Add(Span(rg.Story, m, e, false));
+                        fast.Add(Span(rg.Story, m, e));
                     i = e; // next match starts where this one ends (Word semantics)
                     if (fast.Count > 2000) break; // safety cap
                 }
@@ -77,9 +77,9 @@ namespace Cynonix {
         public int Edge(int id, string where) {
             Rg rg = Handle(id);
             switch (where) {
-                case "Start": return Span(rg.Story, rg.S, rg.S, false);
-                case "End": return Span(rg.Story, rg.E, rg.E, false);
-                default: return Span(rg.Story, rg.S, rg.E, false);
+                case "Start": return Span(rg.Story, rg.S, rg.S);
+                case "End": return Span(rg.Story, rg.E, rg.E);
+                default: return Span(rg.Story, rg.S, rg.E);
             }
         }
 
@@ -93,7 +93,7 @@ namespace Cynonix {
                 throw new ArgumentException("InvalidArgument: expandTo across stories");
             // The result spans both ranges and any gap between them; for (5,9) and (12,20) it is
             // (5,20).
-            return Span(ra.Story, Math.Min(ra.S, rb.S), Math.Max(ra.E, rb.E), false);
+            return Span(ra.Story, Math.Min(ra.S, rb.S), Math.Max(ra.E, rb.E));
         }
 
         public void Select(int id) { Range(id).Select(); }

@@ -45,7 +45,7 @@ namespace Cynonix {
 
         // ---- COM boundary: integer IDs --------------------------------------
         int Put(object com)          { ranges.Add(new Rg { Com = com }); return ranges.Count - 1; }
-        int Span(int story, int s, int e, bool para = false) { ranges.Add(new Rg { Story = story, S = s, E = e, Para = para }); return ranges.Count - 1; }
+        int Span(int story, int s, int e) { ranges.Add(new Rg { Story = story, S = s, E = e }); return ranges.Count - 1; }
         Rg Handle(int id) { var g = ranges[id];
             // A negative S marks a handle made by Put, or one whose Range an edit has moved; its
             // offsets and story are read from the Word range and then kept until the next edit.
